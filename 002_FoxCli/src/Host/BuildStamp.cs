@@ -1,0 +1,11 @@
+namespace FoxCli.Host
+{
+    // Sello de versión de este DLL (TDD-08).
+    public static class BuildStamp
+    {
+        /// <summary>
+        /// A fixed constant, so it changes only when this source is edited.
+        /// </summary>
+        public const string BuildDate = "2026-10-02";
+    }
+}
