@@ -164,16 +164,22 @@ public class ArgsBridge
 			}
 			return i;
 		}
-		if (cValue == null) {
+		return Value(args, i, oOpt, "--" + oOpt.Name, cValue, Msg.T("option_needs_value", oOpt.Name));
+	}
+
+	// El valor de una opción: el que viene pegado, o el argumento siguiente, empiece como empiece.
+	private int Value(string[] args, int i, ArgSpec oOpt, string cShown, string cInline, string cNeedsValue)
+	{
+		if (cInline == null) {
 			if (i + 1 >= args.Length) {
-				_aErrors.Add(Msg.T("option_needs_value", oOpt.Name));
+				_aErrors.Add(cNeedsValue);
 				return i;
 			}
 			i++;
 			_aClaims.Add(i);
-			cValue = args[i];
+			cInline = args[i];
 		}
-		Store(oOpt, "--" + oOpt.Name, cValue);
+		Store(oOpt, cShown, cInline);
 		return i;
 	}
 
@@ -192,17 +198,8 @@ public class ArgsBridge
 				else _aValues[oWhole.Name] = true;
 				return i;
 			}
-			if (cBody.Contains("=")) {
-				Store(oWhole, "-" + cWhole, cBody.Substring(cWhole.Length + 1));
-				return i;
-			}
-			if (i + 1 >= args.Length) {
-				_aErrors.Add(Msg.T("short_needs_value", cWhole));
-				return i;
-			}
-			_aClaims.Add(i + 1);
-			Store(oWhole, "-" + cWhole, args[i + 1]);
-			return i + 1;
+			return Value(args, i, oWhole, "-" + cWhole, cBody.Contains("=") ? cBody.Substring(cWhole.Length + 1) : null,
+				Msg.T("short_needs_value", cWhole));
 		}
 		for (int n = 0; n < cBody.Length; n++) {
 			string cChar = cBody.Substring(n, 1);
@@ -217,17 +214,7 @@ public class ArgsBridge
 				continue;
 			}
 			string cRest = cBody.Substring(n + 1);
-			if (cRest.Length > 0) {
-				Store(oOpt, "-" + cChar, cRest.TrimStart('='));
-				return i;
-			}
-			if (i + 1 >= args.Length) {
-				_aErrors.Add(Msg.T("short_needs_value", cChar));
-				return i;
-			}
-			_aClaims.Add(i + 1);
-			Store(oOpt, "-" + cChar, args[i + 1]);
-			return i + 1;
+			return Value(args, i, oOpt, "-" + cChar, cRest.Length > 0 ? cRest.TrimStart('=') : null, Msg.T("short_needs_value", cChar));
 		}
 		return i;
 	}
@@ -308,7 +295,7 @@ public class ArgsBridge
 	private void Default(ArgSpec oArg, string cShown)
 	{
 		string cError;
-		object oValue = Convert(oArg, cShown, oArg.DefaultValue, out cError);
+		object oValue = Typed(oArg, cShown, oArg.DefaultValue, out cError);
 		if (cError != null) {
 			_aErrors.Add(Msg.T("bad_default", oArg.Name, cError));
 		} else {
@@ -319,7 +306,7 @@ public class ArgsBridge
 	private void Store(ArgSpec oArg, string cShown, string cValue)
 	{
 		string cError;
-		object oValue = Convert(oArg, cShown, cValue, out cError);
+		object oValue = Typed(oArg, cShown, cValue, out cError);
 		if (cError != null) {
 			_aErrors.Add(cError);
 		} else {
@@ -328,7 +315,7 @@ public class ArgsBridge
 	}
 
 	// El valor tipado; con error, null y el texto del error.
-	private static object Convert(ArgSpec oArg, string cShown, string cValue, out string cError)
+	private static object Typed(ArgSpec oArg, string cShown, string cValue, out string cError)
 	{
 		cError = null;
 		switch (oArg.TypeName) {
