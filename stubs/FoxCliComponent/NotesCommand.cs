@@ -30,10 +30,10 @@ public class NotesCommand
         throw new InvalidOperationException("the table is locked: " + reason);
     }
 
-    // Commands not signed in the schema land here.
+    // Commands not signed in the schema land here; .T., as a VFP method with no RETURN.
     public object Run(object con, object args)
     {
         ((dynamic)con).WriteLine("run " + ((dynamic)args).MatchedCommand());
-        return 0;
+        return true;
     }
 }

@@ -180,8 +180,8 @@ namespace FoxCli.Host
             int nCode = oCon.GetExitCode();
             if (oResult != null) {
                 // Any convertible result wins, e.g. a returned 3 overrides an exit code set
-                // earlier.
-                try { nCode = Convert.ToInt32(oResult); } catch { }
+                // earlier; a logical one from Run maps as in Dispatch, .T. to 0 and .F. to 1.
+                try { nCode = oResult is bool ? ((bool)oResult ? 0 : 1) : Convert.ToInt32(oResult); } catch { }
             }
             // Un comando interrumpido con Ctrl+C no debe volver como éxito aunque devuelva 0.
             if (nCode == 0 && oCon.IsCancelled()) {

@@ -175,8 +175,9 @@ namespace FoxCli.Host
                         loBuilder.Length--;
                         Console.Out.Write("\b \b");
                     }
-                } else {
-                    // Every other key, including arrows or Tab, is appended as its KeyChar.
+                } else if (info.KeyChar != '\0') {
+                    // Every other key with a character, Tab included, is appended as its KeyChar;
+                    // arrows, Home, End or Delete carry none and are skipped.
                     loBuilder.Append(info.KeyChar);
                     Console.Out.Write("*");
                 }
