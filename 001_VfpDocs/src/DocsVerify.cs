@@ -746,7 +746,7 @@ public static class DocsVerify
         using (var rd = new Sql(con, null, "SELECT id, title FROM topics WHERE edition = $1 ORDER BY id").Reader(ed))
         while (palabra is null && rd.Read())
         {
-            var m = _palabra.Match(rd.GetString(1));
+            var m = _palabra.Match(rd.IsDBNull(1) ? "" : rd.GetString(1));
             if (m.Success) { topic = rd.GetString(0); palabra = m.Value; }
         }
         var chk = new VerifyCheck { Name = "topics_fts_probe", Edition = ed };

@@ -299,9 +299,9 @@ public static class MarkdownRenderer
 
         var dentro = new List<string>();
         dentro.Add("**" + EscapeText(titulo) + "**");
-        // Descendants also reaches the cells of tables nested inside the alert, so their content
-        // is rendered here as well.
-        foreach (HtmlNode td in n.Descendants("td"))
+        // Only the alert's own cells: a table nested in a cell is rendered with that cell's
+        // blocks, so its cells are skipped here.
+        foreach (HtmlNode td in n.Descendants("td").Where(td => td.Ancestors().TakeWhile(a => a != n).All(a => a.Name != "td")))
             dentro.AddRange(Blocks(td.ChildNodes));
         bloques.Add(Quote(dentro));
     }
@@ -508,10 +508,12 @@ public static class MarkdownRenderer
                 string t = PlainText(n);
                 if (t.Length > 0)
                 {
-                    // Double backticks are used when the text holds a backtick, so it does not
-                    // close the span.
-                    string cerca = t.Contains('`') ? "``" : "`";
-                    sb.Append(cerca + t + cerca);
+                    // The fence is one backtick longer than the longest run in the text, so that
+                    // run does not close the span; a space keeps an edge backtick off the fence.
+                    string cerca = "`";
+                    while (t.Contains(cerca)) cerca += "`";
+                    string borde = t.StartsWith('`') || t.EndsWith('`') ? " " : "";
+                    sb.Append(cerca + borde + t + borde + cerca);
                 }
                 break;
             }

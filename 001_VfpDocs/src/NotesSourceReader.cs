@@ -153,8 +153,8 @@ public class NotesSourceReader : ISourceReader
     {
         JsonNode raiz;
         // Unlike the vocabulary, duplicate properties are not allowed here, so a repeated key
-        // makes the file invalid JSON.
-        try { raiz = JsonNode.Parse(texto)!; }
+        // makes the file invalid JSON, found while parsing.
+        try { raiz = JsonNode.Parse(texto, null, new JsonDocumentOptions { AllowDuplicateProperties = false })!; }
         catch (Exception ex)
         {
             throw new IngestException(Invalid, $"'{ruta}' is not valid JSON: {ex.Message}",
