@@ -1,4 +1,4 @@
-// Arg.cs
+// ArgSpec.cs
 // Qué es un argumento y de qué tipo es.
 
 using System;
