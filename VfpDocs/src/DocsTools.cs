@@ -8,7 +8,7 @@ namespace VfpDocs;
 
 /// <summary>Las siete tools y el servidor vfpdocs.</summary>
 public class DocsTools {
-    // ---- Los nombres: el contrato con los agentes (ADR-021) ------------
+    // ---- Los nombres: el contrato con los agentes ------------
     public const string ToolLookup = "lookup";
     public const string ToolGetTopic = "get_topic";
     public const string ToolExplainError = "explain_error";
@@ -89,7 +89,7 @@ public class DocsTools {
         ToolListMembers, ToolExplainError, ToolDocsInfo };
 
     /// <summary>La descripción de cada tool: lo que el agente lee para decidir cuándo
-    /// llamarla (ADR-041). Qué busca, qué devuelve, cuándo no.</summary>
+    /// llamarla. Qué busca, qué devuelve, cuándo no.</summary>
     public static string Description(string tool) {
         switch (tool) {
             case ToolLookup:
@@ -126,7 +126,7 @@ public class DocsTools {
         }
     }
 
-    /// <summary>El input schema de cada tool (JSON), descrito campo a campo (ADR-041).
+    /// <summary>El input schema de cada tool (JSON), descrito campo a campo.
     /// Los parámetros opcionales se exponen siempre con su valor por defecto.</summary>
     public static JsonObject Schema(string tool) {
         var props = new JsonObject();
@@ -224,7 +224,7 @@ public class DocsTools {
         return a;
     }
 
-    /// <summary>Las anotaciones de cada tool (ADR-006): todas de solo lectura.</summary>
+    /// <summary>Las anotaciones de cada tool: todas de solo lectura.</summary>
     public static McpToolAnnotations Annotations(string tool) => new McpToolAnnotations {
         Title = tool,
         ReadOnlyHint = true, DestructiveHint = false, IdempotentHint = true, OpenWorldHint = false };
@@ -239,7 +239,7 @@ public class DocsTools {
     McpToolHandler HandlerFor(string tool)
         => (args, ct) => Task.FromResult(Dispatch(tool, args));
 
-    /// <summary>Ejecuta una tool: el dominio falla en datos (isError: true, ADR-014).</summary>
+    /// <summary>Ejecuta una tool: el dominio falla en datos (isError: true).</summary>
     public JsonNode Dispatch(string tool, JsonNode args) {
         try {
             // Null arguments are allowed and reach the tools, where required fields fail; only a
@@ -419,7 +419,7 @@ public class DocsTools {
 
     /// <summary>El JSON de los ejemplos que pide un agente: las opciones si el nombre
     /// no es único; si no, la lista, con hasta 12000 caracteres de código y texto: los
-    /// ejemplos que no caben se dejan fuera y se dice cuántos y con qué pedirlos (ADR-048).</summary>
+    /// ejemplos que no caben se dejan fuera y se dice cuántos y con qué pedirlos.</summary>
     public static JsonObject ExamplesJson(ExamplesResult r) {
         if (r.Choices.Count > 0)
             return ChoicesJson(r.Choices, "Several topics have that name. Call get_examples with the exact name of the one you want, such as its title, "
@@ -475,7 +475,7 @@ public class DocsTools {
     }
 
     /// <summary>Los miembros de una clase que pide un agente: con clase, sus miembros
-    /// agrupados, hasta 400; sin clase, las clases (ADR-048).</summary>
+    /// agrupados, hasta 400; sin clase, las clases.</summary>
     public static JsonObject MembersJson(MembersResult r) {
         var o = new JsonObject();
         if (r.ClassName == null) {
@@ -655,7 +655,7 @@ public class DocsTools {
 
     /// <summary>El tema entero o acotado por secciones: el Markdown va completo hasta 16000 caracteres
     /// y, si cabe, no se marca nada; si no, se corta en un límite de sección y se dice cuáles faltan
-    /// y con qué sections se piden (ADR-048).</summary>
+    /// y con qué sections se piden.</summary>
     public static JsonObject TopicJson(ServedTopic t, IList<string> tipos) {
         var o = Head(t);
         o["notes"] = NotesJson(t);
@@ -716,7 +716,7 @@ public class DocsTools {
         return output;
     }
 
-    /// <summary>Las notas de campo que lleva un tema (ADR-066): siempre enteras (nunca se
+    /// <summary>Las notas de campo que lleva un tema: siempre enteras (nunca se
     /// cortan), cada una con su origen y su edición.</summary>
     public static JsonArray NotesJson(ServedTopic t) {
         var notes = new JsonArray();
@@ -759,7 +759,7 @@ public class DocsTools {
         }
     }
 
-    /// <summary>`apiExamples` (ADR-075): cuántos ejemplos de las API tiene el tema; se piden
+    /// <summary>`apiExamples`: cuántos ejemplos de las API tiene el tema; se piden
     /// con get_examples. Omitida si no tiene ninguno.</summary>
     public static void ApiExamplesJson(JsonObject o, ServedTopic t) {
         if (t.ApiExamples.Count > 0) o["apiExamples"] = t.ApiExamples.Count;

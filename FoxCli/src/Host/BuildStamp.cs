@@ -1,6 +1,6 @@
 namespace FoxCli.Host
 {
-    // Sello de versión de este DLL (TDD-08).
+    // Sello de versión de este DLL.
     public static class BuildStamp
     {
         /// <summary>
