@@ -542,7 +542,7 @@ public class CommandSchema
         string cUsage = cExeName + " " + oCmd.Verb;
         // This is set by any optional option. All optional options are collapsed into one
         // "[opciones]" suffix, while positionals are always listed individually.
-        bool nHasOpt = false;
+        bool lHasOpt = false;
         foreach (ArgSpec oOpt in oCmd.Options)
         {
             if (oOpt.Required)
@@ -553,7 +553,7 @@ public class CommandSchema
             }
             else
             {
-                nHasOpt = true;
+                lHasOpt = true;
             }
         }
 
@@ -569,7 +569,7 @@ public class CommandSchema
             }
         }
 
-        if (nHasOpt)
+        if (lHasOpt)
         {
             cUsage += " [opciones]";
         }

@@ -19,7 +19,7 @@ namespace FoxCli.Host
         private int  _exitCode = 0;
         private string _format = "table";
 
-        // Modo de captura: (FASE-10c) si está activo, la shell usa TextWriter en
+        // Modo de captura: si está activo, la shell usa TextWriter en
         // vez de System.Console. El modo por defecto (usado por fox.exe) no cambia.
         private bool _captura = false;
         /// <summary>
@@ -43,7 +43,7 @@ namespace FoxCli.Host
             _avisado  = false;
         }
 
-        // Constructor para inyección en tests (FASE-10c).
+        // Constructor para inyección en tests.
         public ConsoleBridge(TextWriter salida, TextWriter error, TextReader entrada)
             : this()
         {
@@ -119,7 +119,7 @@ namespace FoxCli.Host
             return oValue.ToString();
         }
 
-        // En modo de captura se lee de la TextReader simulada, no de la consola (FASE-10c).
+        // En modo de captura se lee de la TextReader simulada, no de la consola.
         public object ReadLine()
         {
             string cLine;
