@@ -228,7 +228,7 @@ namespace FoxCli.Host
                 }
                 // Base-class event and builder methods are never verbs, even when a doc block sits
                 // above them.
-                switch ((cName.ToLowerInvariant()))
+                switch (cName.ToLowerInvariant())
                 {
                     case "run":
                     case "init":
@@ -290,8 +290,8 @@ namespace FoxCli.Host
         // inserta tras la linea cmd del propio verbo.
         private static void MarcaHelp(SortedDictionary<int, string> oBlocks, int nLine, List<string> aBlock, string cMethod)
         {
-            bool l = false;
-            string sb;
+            bool lReadonly = false;
+            string cBlock;
             int n;
             string cVerb;
 
@@ -307,24 +307,24 @@ namespace FoxCli.Host
                 }
                 else
                 {
-                    l = true;
+                    lReadonly = true;
                 }
             }
-            if (!l || !oBlocks.ContainsKey(nLine))
+            if (!lReadonly || !oBlocks.ContainsKey(nLine))
             {
                 return;
             }
-            sb = oBlocks[nLine];
+            cBlock = oBlocks[nLine];
             // The ann line must sit right after the first line, which must be the cmd line; a
             // block in any other form is left as it is.
-            n = sb.IndexOf("\r\n");
-            if (n < 0 || !sb.StartsWith("cmd|"))
+            n = cBlock.IndexOf("\r\n");
+            if (n < 0 || !cBlock.StartsWith("cmd|"))
             {
                 return;
             }
             // Field 1 of "cmd|verb|method|summary" is the verb already lowercased by ParseSpec.
-            cVerb = sb.Substring(0, n).Split('|')[1];
-            oBlocks[nLine] = sb.Substring(0, n + 2) + "ann|" + cVerb + "|readonly\r\n" + sb.Substring(n + 2);
+            cVerb = cBlock.Substring(0, n).Split('|')[1];
+            oBlocks[nLine] = cBlock.Substring(0, n + 2) + "ann|" + cVerb + "|readonly\r\n" + cBlock.Substring(n + 2);
         }
 
         private static void ReadonlyFuera(List<string> aBlock, string cDonde)
@@ -676,11 +676,11 @@ namespace FoxCli.Host
                 aType.Add(m.Groups[2].Value);
             }
 
-            foreach (string n in aRaw)
+            foreach (string cParam in aRaw)
             {
-                if (string.Equals(n, TAG_EXAMPLE, StringComparison.OrdinalIgnoreCase) || string.Equals(n, TAG_EXIT, StringComparison.OrdinalIgnoreCase) || string.Equals(n, TAG_READONLY, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(cParam, TAG_EXAMPLE, StringComparison.OrdinalIgnoreCase) || string.Equals(cParam, TAG_EXIT, StringComparison.OrdinalIgnoreCase) || string.Equals(cParam, TAG_READONLY, StringComparison.OrdinalIgnoreCase))
                 {
-                    Warn(Msg.T("w_reserved_param", cVerb, n));
+                    Warn(Msg.T("w_reserved_param", cVerb, cParam));
                 }
             }
 
@@ -710,14 +710,14 @@ namespace FoxCli.Host
 
             List<string> aPublic = new List<string>();
             List<string> aSeen = new List<string>();
-            SigNote note2;
+            SigNote oNote;
             string cPub, cType, cRequired, cAlias, cDefault, cNoteText;
             bool lPositional, lFlag;
 
             for (int n = 0; n <= aRaw.Count - 1; n++)
             {
-                note2 = null;
-                notes.TryGetValue(aRaw[n], out note2);
+                oNote = null;
+                notes.TryGetValue(aRaw[n], out oNote);
                 cPub = PublicName(aRaw[n]);
                 cAlias = "";
                 cDefault = "";
@@ -726,23 +726,23 @@ namespace FoxCli.Host
                 // A parameter is required unless its note gives "=default"; a flag is always made
                 // optional below.
                 cRequired = "1";
-                if (note2 != null)
+                if (oNote != null)
                 {
-                    if (note2.PubName.Length > 0)
+                    if (oNote.PubName.Length > 0)
                     {
-                        cPub = note2.PubName;
+                        cPub = oNote.PubName;
                     }
-                    cAlias = note2.Alias;
-                    lPositional = note2.Positional;
-                    cNoteText = note2.Desc;
-                    if (note2.Optional)
+                    cAlias = oNote.Alias;
+                    lPositional = oNote.Positional;
+                    cNoteText = oNote.Desc;
+                    if (oNote.Optional)
                     {
                         cRequired = "0";
-                        cDefault = note2.DefaultValue;
+                        cDefault = oNote.DefaultValue;
                     }
                 }
 
-                cType = ParamType(cVerb, aRaw[n], aType[n], note2 == null ? "" : note2.TypeName);
+                cType = ParamType(cVerb, aRaw[n], aType[n], oNote == null ? "" : oNote.TypeName);
 
                 // Flags take no value, so a default is dropped with a warning instead of being
                 // written.
@@ -804,33 +804,33 @@ namespace FoxCli.Host
             // Tokens split on whitespace; the first is the parameter name. Example: "tcName <name>
             // :str =x The name" gives Param tcName, positional, PubName name, type str, default x,
             // description "The name".
-            string[] cToken = cText.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] aTokens = cText.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
 
-            if (cToken.Length == 0)
+            if (aTokens.Length == 0)
             {
                 return null;
             }
 
-            SigNote n = new SigNote();
-            n.Param = cToken[0];
+            SigNote oNote = new SigNote();
+            oNote.Param = aTokens[0];
             StringBuilder sbDesc = new StringBuilder();
             bool lDescStarted = false;
 
-            for (int n_ = 1; n_ <= cToken.Length - 1; n_++)
+            for (int nToken = 1; nToken <= aTokens.Length - 1; nToken++)
             {
-                string cPart = cToken[n_];
+                string cPart = aTokens[nToken];
 
                 // Marker tokens count only before the first description word; later ones stay in
                 // the text.
                 if (!lDescStarted && cPart.StartsWith("<"))
                 {
-                    n.Positional = true;
+                    oNote.Positional = true;
                     // All angle brackets are removed, so "<>" makes the note positional with no
                     // public name of its own.
                     string cInner = cPart.Replace("<", "").Replace(">", "").Trim();
                     if (cInner.Length > 0)
                     {
-                        n.PubName = cInner.ToLowerInvariant();
+                        oNote.PubName = cInner.ToLowerInvariant();
                     }
                 }
                 else if (!lDescStarted && cPart.StartsWith("-"))
@@ -839,11 +839,11 @@ namespace FoxCli.Host
                     {
                         if (cName.StartsWith("--"))
                         {
-                            n.PubName = StripLead(cName).ToLowerInvariant();
+                            oNote.PubName = StripLead(cName).ToLowerInvariant();
                         }
                         else if (cName.StartsWith("-"))
                         {
-                            n.Alias = StripLead(cName).ToLowerInvariant();
+                            oNote.Alias = StripLead(cName).ToLowerInvariant();
                         }
                     }
                 }
@@ -851,12 +851,12 @@ namespace FoxCli.Host
                 {
                     // An enum type written as "a|b|c" is stored as "a,b,c" so it cannot break the
                     // '|' format; a comma in the type is what marks an enum later.
-                    n.TypeName = cPart.Substring(1).Replace("|", ",").ToLowerInvariant();
+                    oNote.TypeName = cPart.Substring(1).Replace("|", ",").ToLowerInvariant();
                 }
                 else if (!lDescStarted && cPart.StartsWith("="))
                 {
-                    n.Optional = true;
-                    n.DefaultValue = cPart.Substring(1);
+                    oNote.Optional = true;
+                    oNote.DefaultValue = cPart.Substring(1);
                 }
                 else
                 {
@@ -869,8 +869,8 @@ namespace FoxCli.Host
                 }
             }
 
-            n.Desc = sbDesc.ToString();
-            return n;
+            oNote.Desc = sbDesc.ToString();
+            return oNote;
         }
 
         // El nombre publico comun: sin prefijo de tipo, en minusculas.
@@ -893,7 +893,7 @@ namespace FoxCli.Host
             cAsType = "";
             if (cAs.Length > 0)
             {
-                switch ((cAs.ToLowerInvariant()))
+                switch (cAs.ToLowerInvariant())
                 {
                     case "string":
                     case "character":
@@ -947,7 +947,7 @@ namespace FoxCli.Host
             // 'c' and any other letter fall through to str.
             if (cParam.Length > 2 && Regex.IsMatch(cParam, "^t[a-z][A-Z]"))
             {
-                switch ((Char.ToLowerInvariant(cParam[1])))
+                switch (Char.ToLowerInvariant(cParam[1]))
                 {
                     case 'n':
                         return "int";
@@ -1104,43 +1104,43 @@ namespace FoxCli.Host
 
             lPositional = false;
 
-            string aux = cToken.Trim();
+            string cArg = cToken.Trim();
 
             // Tokens not starting with '-' or '<' are dropped with a warning, so a stray word does
             // not become an argument.
-            if (!aux.StartsWith("-")&&!aux.StartsWith("<"))
+            if (!cArg.StartsWith("-")&&!cArg.StartsWith("<"))
             {
-                Warn(Msg.T("w_token_ignored", aux));
+                Warn(Msg.T("w_token_ignored", cArg));
                 return;
             }
 
-            if(aux.StartsWith("<")&&!aux.Contains(">"))
+            if(cArg.StartsWith("<")&&!cArg.Contains(">"))
             {
-                Warn(Msg.T("w_positional_open", aux));
+                Warn(Msg.T("w_positional_open", cArg));
             }
 
             string cDoc = "";
-            nOpen = aux.IndexOf("[");
+            nOpen = cArg.IndexOf("[");
             if (nOpen >= 0)
             {
                 // The doc runs from the first '[' to the last ']', and everything between is taken
                 // out before the name and type are parsed.
-                nEnd = aux.LastIndexOf("]");
+                nEnd = cArg.LastIndexOf("]");
                 if (nEnd > nOpen)
                     {
-                        cDoc = aux.Substring(nOpen + 1, nEnd - nOpen - 1).Trim();
-                        aux = (aux.Substring(0, nOpen) + aux.Substring(nEnd + 1)).Trim();
+                        cDoc = cArg.Substring(nOpen + 1, nEnd - nOpen - 1).Trim();
+                        cArg = (cArg.Substring(0, nOpen) + cArg.Substring(nEnd + 1)).Trim();
                     }
             }
             cDoc = cDoc.Replace("|", "/");
 
-            if (aux.StartsWith("<"))
+            if (cArg.StartsWith("<"))
             {
                 lPositional = true;
-                aux = aux.Replace("<", "").Replace(">", "");
+                cArg = cArg.Replace("<", "").Replace(">", "");
             }
 
-            if (aux.Length == 0)
+            if (cArg.Length == 0)
             {
                 return;//if the arg is empty, return
             }
@@ -1149,24 +1149,24 @@ namespace FoxCli.Host
 
             // A trailing '!' marks the argument required; otherwise it is optional, the reverse of
             // signed notes.
-            if (aux.EndsWith("!"))
+            if (cArg.EndsWith("!"))
             {
                 cRequired = "1";
-                aux = aux.Substring(0, aux.Length - 1);
+                cArg = cArg.Substring(0, cArg.Length - 1);
             }
 
             // The first ':' splits names from type, so in "--mode:a|b" the type is "a|b" and is
             // written as "a,b".
-            nPos = aux.IndexOf(":");
+            nPos = cArg.IndexOf(":");
 
             if (nPos >= 0)
             {
-                cDefs = aux.Substring(0, nPos);
-                cType = aux.Substring(nPos + 1);
+                cDefs = cArg.Substring(0, nPos);
+                cType = cArg.Substring(nPos + 1);
             }
             else
             {
-                cDefs = aux;
+                cDefs = cArg;
                 cType = "str";
             }
             cLong = "";
@@ -1337,12 +1337,12 @@ namespace FoxCli.Host
 
         private static string StripLead(string cText)
         {
-            string n = cText;
-            while (n.StartsWith("-"))
+            string cRest = cText;
+            while (cRest.StartsWith("-"))
             {
-                n = n.Substring(1);
+                cRest = cRest.Substring(1);
             }
-            return n;
+            return cRest;
         }
     }
 }
