@@ -13,8 +13,6 @@ using Nexum.Mcp.Server;
 // y se atienden de a una en el hilo principal, que es donde se carga la CLI.
 
 namespace FoxCli.Mcp;
-using FoxCli.Host;
-using Nexum.Mcp.Server;
 
 public static class Program
 {
@@ -111,8 +109,8 @@ public static class Program
 		Microsoft.Extensions.Logging.ILogger oLog = new Nexum.Mcp.Server.StderrLoggerProvider().CreateLogger(cCli + SUFIJO);
 		Nexum.Mcp.Server.McpServer oServidor = new Nexum.Mcp.Server.McpServer(oInfo, oLog);
 
-		bool bTrace = Environment.GetEnvironmentVariable("FOXCLI_MCP_TRACE") == "1";
-		Sesion oSesion = new Sesion(oSchema, cManifestName, cExePath, bTrace, cAviso);
+		bool lTrace = Environment.GetEnvironmentVariable("FOXCLI_MCP_TRACE") == "1";
+		Sesion oSesion = new Sesion(oSchema, cManifestName, cExePath, lTrace, cAviso);
 		// Stored before hooking Ctrl+C so the handler can reach the session.
 		_oSesion = oSesion;
 		Console.CancelKeyPress += AlCancelar;
