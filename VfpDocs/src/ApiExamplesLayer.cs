@@ -1,184 +1,183 @@
 using Microsoft.Data.Sqlite;
-using System.Linq;
 
 namespace VfpDocs;
 
 /// <summary>
-/// One record of examples.dbf.
+/// What the two bindings decided about one record: the routine it documents, the
+/// topic the help has for it, and how it was matched.
 /// </summary>
-public class ApiExampleRecord {
-    public int Position { get; set; }
-    public string? XName { get; set; }
-    public string? Description { get; set; }
-    public string? CCode { get; set; }
-    public string? XCode { get; set; }
+public class ApiExampleMatch {
+    public ApiExampleRecord Record { get; set; } = null!;
+    public string? Routine { get; set; }
+    public string? Topic { get; set; }
 
-    /// <summary>The first line of the description, where the routine is named.</summary>
-    public string FirstLine {
-        // Null, empty or whitespace-only descriptions give "", and FirstRoutine then finds no
-        // routine; a description with no line break is all first line.
-        get => string.IsNullOrWhiteSpace(Description) ? "" : Description.Split('\n')[0].Trim();
-    }
+    /// <summary>description, xname, or null when the record has no topic.</summary>
+    public string? MatchedBy { get; set; }
 
-    /// <summary>The rest of the description: the text that reads as a prologue.</summary>
-    public string? Paragraph {
-        get {
-            if (string.IsNullOrWhiteSpace(Description)) return null;
-            int cut = Description.IndexOf('\n');
-            // A one-line description has no prologue, so the examples are written with a null
-            // description rather than an empty one.
-            if (cut < 0) return null;
-            string rest = Description.Substring(cut + 1).Trim();
-            return rest.Length == 0 ? null : rest;
-        }
-    }
+    public string? Reason { get; set; }
 }
 
 /// <summary>
-/// What a VFP 9 Samples\API\examples.dbf came to: its records in table order, how
-/// many were deleted, and the hashes of the files they were read from.
+/// The api-examples binding. A record is bound by the first routine of its
+/// description; when the description names none, or its C calls the routine its
+/// X_NAME abbreviates but not the one the description names, it is bound by the
+/// X_NAME instead. A record whose routine has no single topic among vfp9's
+/// api_routine topics keeps the reason why.
 /// </summary>
-public class ApiExamplesFile {
-    public List<ApiExampleRecord> Records { get; set; } = new List<ApiExampleRecord>();
-    public int Deleted { get; set; }
+public static class ApiExamplesLayer {
+    public const string ByDescription = "description";
+    public const string ByXName = "xname";
+    public const string ReasonEmpty = "empty_description";
+    public const string ReasonNoRoutine = "no_routine_in_first_line";
+    public const string ReasonNotInHelp = "routine_not_in_help";
+    public const string ReasonAmbiguous = "ambiguous";
 
-    /// <summary>The hash of the dbf.</summary>
-    public string? DbfSha256 { get; set; }
+    /// <summary>The language of the C snippet.</summary>
+    public const string LanguageC = "c";
 
-    /// <summary>The hash of the fpt beside it, if there is one: what the memos were read from.</summary>
-    public string? FptSha256 { get; set; }
-}
+    /// <summary>The language of the VFP snippet.</summary>
+    public const string LanguageVfp = "vfp";
 
-/// <summary>
-/// The node that reads one VFP 9 Samples\API\examples.dbf. XNAME is the routine an
-/// example documents, abbreviated; DESCRIPTIO is its description, C_CODE its C and
-/// X_CODE its VFP. Binding the records to topics is ApiExamplesLayer's work.
-/// </summary>
-public class ApiExamplesSourceReader : ISourceReader {
-    public const string KindName = "api-examples";
-    public string Kind => KindName;
-    public const string Invalid = "invalid_api_examples";
+    public const string TitleC = "Example from Samples\\API (C)";
+    public const string TitleVfp = "Example from Samples\\API (VFP)";
+    public const string Origin = "Samples\\API\\examples.dbf of Visual FoxPro 9";
 
-    /// <summary>This source enters vfp9, the only edition whose samples these are.</summary>
-    public const string Edition = "vfp9";
+    /// <summary>The hash of the examples.dbf the measured counts belong to.</summary>
+    public const string MeasuredSha256 = "6b20493836c39e52076a1030486bdf39fe2cd0573cc25af994b9f1ca8cc70b4d";
 
-    public const string License = "Visual FoxPro 9 Samples\\API\\examples.dbf, (c) Microsoft Corporation; not under the CC BY licence of the help file; served as it is";
+    private static readonly System.Text.RegularExpressions.Regex _rutina =
+        new System.Text.RegularExpressions.Regex(@"(_[A-Za-z][A-Za-z0-9]*)\s*\(");
 
-    /// <summary>The fields the reader reads: the membership test of the round.</summary>
-    public static string[] Fields() {
-        return new[] { "XNAME", "DESCRIPTIO", "C_CODE", "X_CODE" };
+    /// <summary>The counts measured on the table of MeasuredSha256.</summary>
+    public static int[] Measured() {
+        // Checks against these counts hold only for the table whose hash is MeasuredSha256.
+        return new[] { 178, 169, 4, 5 };
     }
 
     /// <summary>
-    /// True when the argument goes to this provider: the path ends in .dbf and the
-    /// file carries the four fields of an examples table. The table is read, because
-    /// no extension says which kind of dbf a table holds.
+    /// The routine that opens a text. A routine starts with an underscore and is
+    /// followed by an opening parenthesis.
     /// </summary>
-    public static bool Handles(string ruta) {
-        if (string.IsNullOrWhiteSpace(ruta)) return false;
-        if (!ruta.Trim().EndsWith(".dbf", StringComparison.OrdinalIgnoreCase)) return false;
-        try {
-            var t = DbfTable.Open(Path.GetFullPath(ruta));
-            // Any failure to open or parse the file counts as "not ours", so a dbf of another kind
-            // falls to the other providers instead of stopping the run.
-            return Fields().All(f => t.HasField(f));
-        } catch (Exception) {
-            return false;
-        }
+    public static string? FirstRoutine(string? texto) {
+        var x = _rutina.Match(texto ?? "");
+        return x.Success ? x.Groups[1].Value : null;
+    }
+
+    /// <summary>Every routine a C calls, for the X_NAME binding.</summary>
+    public static HashSet<string> Calls(string? codigo) {
+        var r = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (System.Text.RegularExpressions.Match x in _rutina.Matches(codigo ?? ""))
+            r.Add(x.Groups[1].Value);
+        return r;
     }
 
     /// <summary>
-    /// The hash of the dbf and, when its fpt is there, of the fpt too: a memo that
-    /// changes shows as a change of the source.
+    /// The routine an X_NAME abbreviates: the routine starts with the X_NAME's first
+    /// four letters and holds the rest of its letters in order, possibly with others
+    /// between them. Only a single such routine counts.
     /// </summary>
-    public static string Hash(string dbf) {
-        using (var h = System.Security.Cryptography.IncrementalHash.CreateHash(
-                   System.Security.Cryptography.HashAlgorithmName.SHA256)) {
-            // The dbf bytes go in first and the fpt bytes after, so the same pair always gives the
-            // same hash; a missing fpt simply hashes the dbf alone.
-            h.AppendData(File.ReadAllBytes(dbf));
-            string memo = DbfTable.MemoPath(dbf);
-            if (File.Exists(memo)) h.AppendData(File.ReadAllBytes(memo));
-            return Convert.ToHexString(h.GetHashAndReset()).ToLowerInvariant();
-        }
+    public static string? ByXNameRoutine(string? xname, IEnumerable<string> rutinas) {
+        string x = (xname ?? "").Trim().ToUpperInvariant();
+        // Fewer than four letters leaves no prefix to test, so no routine is taken.
+        if (x.Length < 4) return null;
+        // Names differing only in case count once; two distinct candidates make the abbreviation
+        // ambiguous and give null.
+        var en = rutinas.Where(r => Abbreviates(x, r)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        return en.Count == 1 ? en[0] : null;
     }
 
-    /// <summary>The source's hash without reading the table; null when it cannot be had.</summary>
-    public string? QuickHash(string ruta) {
-        try {
-            string full = Path.GetFullPath(ruta);
-            if (File.Exists(full)) return Hash(full);
-        } catch (Exception) { }
-        return null;
-    }
-
-    public SourceData Open(string ruta) {
-        string dbf = Path.GetFullPath(ruta);
-        if (!File.Exists(dbf)) {
-            throw new IngestException("source_not_found",
-                "there is no examples.dbf at '" + dbf + "'",
-                "Pass the examples.dbf of Samples\\API of a Visual FoxPro 9 installation, with its examples.fpt next to it.");
+    private static bool Abbreviates(string x, string rutina) {
+        string r = rutina.TrimStart('_').ToUpperInvariant();
+        // The X_NAME's letters are compared to the routine without its leading underscores, both
+        // upper-cased.
+        if (!r.StartsWith(x.Substring(0, 4))) return false;
+        int i = 4, j = 4;
+        // Each later X_NAME letter must appear after the previous match, in order. Example: XNAME
+        // "ALLOCHND" fits routine "_AllocHandle" (H, N, D found in order after "ALLO").
+        while (j <= x.Length - 1) {
+            while (i < r.Length && r[i] != x[j]) i++;
+            if (i >= r.Length) return false;
+            i++; j++;
         }
-        // The source hash covers dbf and fpt together, while ApiExamplesFile keeps the two hashes
-        // apart.
-        var datos = new SourceData { Path = dbf, Kind = KindName, Sha256 = Hash(dbf), License = License };
-        datos.ApiExamples = Read(dbf);
-        return datos;
+        return true;
     }
 
     /// <summary>
-    /// Every record, in table order. Deleted records are counted, not kept.
+    /// Plans every record: the routine it documents, the topic of that routine among
+    /// vfp9's api_routine topics, and why it has none when it has none.
     /// </summary>
-    public static ApiExamplesFile Read(string dbf) {
-        DbfTable tabla;
-        try {
-            tabla = DbfTable.Open(dbf);
-        } catch (InvalidDataException e) {
-            throw new IngestException(Invalid,
-                "'" + dbf + "' is not a table that can be read: " + e.Message,
-                "Pass the examples.dbf of Samples\\API, with its examples.fpt next to it; nothing was written.");
+    public static List<ApiExampleMatch> Plan(SqliteConnection con, ApiExamplesFile f) {
+        var cadena = new List<string> { "vfp9" };
+        var rutinas = new List<string>();
+        using (var r = new Sql(con, null,
+            "SELECT name FROM topics WHERE edition = $1 AND kind = $2 AND name IS NOT NULL ORDER BY name")
+            .Reader("vfp9", "api_routine")) {
+            while (r.Read()) rutinas.Add(r.GetString(0));
         }
-        // Every missing field is listed at once, not only the first, and the throw comes before
-        // any record is read.
-        var missing = Fields().Where(f => !tabla.HasField(f)).ToList();
-        if (missing.Count > 0) {
-            throw new IngestException(Invalid,
-                "'" + dbf + "' is not the examples table of Samples\\API: it has no " + string.Join(", ", missing),
-                "Pass the examples.dbf of Samples\\API; nothing was written.");
+        var plan = new List<ApiExampleMatch>();
+        foreach (var r in f.Records) {
+            var m = new ApiExampleMatch { Record = r, Routine = FirstRoutine(r.FirstLine) };
+            var calls = Calls(r.CCode);
+            var porNombre = ByXNameRoutine(r.XName, rutinas);
+            // No routine in the first line sends the record to the X_NAME binding.
+            bool abrePorb = m.Routine == null;
+            // The X_NAME wins over a named routine only when the C calls the X_NAME's routine and
+            // does not call the named one.
+            bool abraPorb = !abrePorb && porNombre != null && calls.Contains(porNombre) && !calls.Contains(m.Routine!);
+            if (!abrePorb && !abraPorb) {
+                m.Topic = Find(con, cadena, m.Routine, out string? motivo);
+                if (m.Topic != null) m.MatchedBy = ByDescription; else m.Reason = motivo;
+            } else if (porNombre != null && calls.Contains(porNombre)) {
+                m.Topic = Find(con, cadena, porNombre, out string? motivo);
+                if (m.Topic != null) m.MatchedBy = ByXName; else m.Reason = motivo;
+            } else {
+                // Reached with no usable routine: either no routine was found at all, or the
+                // X_NAME gave none the C calls.
+                m.Reason = string.IsNullOrWhiteSpace(r.Description) ? ReasonEmpty : ReasonNoRoutine;
+            }
+            plan.Add(m);
         }
-        var f = new ApiExamplesFile {
-            DbfSha256 = ChmSourceReader.FileHash(dbf),
-            FptSha256 = File.Exists(DbfTable.MemoPath(dbf)) ? ChmSourceReader.FileHash(DbfTable.MemoPath(dbf)) : null,
-        };
-        int pos = 0;
-        foreach (var r in tabla.Records) {
-            // Deleted records take no position, so Position numbers the live records from 1 with
-            // no gaps; table order is kept.
-            if (r.Deleted) { f.Deleted++; continue; }
-            pos++;
-            f.Records.Add(new ApiExampleRecord {
-                Position = pos,
-                XName = r.Text("XNAME").Trim(),
-                Description = Clean(r.MemoText("DESCRIPTIO")),
-                CCode = Clean(r.MemoText("C_CODE")),
-                XCode = Clean(r.MemoText("X_CODE")),
-            });
+        return plan;
+    }
+
+    private static string? Find(SqliteConnection con, List<string> cadena, string? nombre, out string? motivo) {
+        motivo = null;
+        var r = new LookupResult();
+        var h = DocsQuery.FindByName(con, cadena, nombre!, "api_routine", r);
+        // Only an exact name or alias hit counts; looser matches from FindByName are reported as
+        // not in the help.
+        if (r.MatchedBy != "name" && r.MatchedBy != "alias" || h.Count == 0) {
+            motivo = ReasonNotInHelp; return null;
         }
-        return f;
+        if (h.Count > 1) {
+            motivo = ReasonAmbiguous; return null;
+        }
+        return h[0].Id;
     }
 
     /// <summary>
-    /// The memos come back with the line ends they travel with and with the record's
-    /// own padding; the code is kept as it is apart from that.
+    /// Writes the plan: every record (api_example_records), and for each record with
+    /// a topic its C and its VFP example, numbered per topic in examples.dbf's order.
     /// </summary>
-    public static string Clean(string? texto) {
-        // The null-forgiving operator means a null memo throws here; callers pass MemoText, which
-        // this code treats as never null. CRLF is replaced before lone CR, so "a\r\nb" gives one
-        // break, not two.
-        var lineas = texto!.Replace("\r\n", "\n").Replace("\r", "\n").Split('\n')
-            .Select(l => l.TrimEnd()).ToList();
-        // Only trailing spaces per line and trailing blank lines go; leading indentation of the
-        // code is kept. Example: "  x = 1  \r\n\r\n" becomes "  x = 1".
-        return string.Join("\n", lineas).TrimEnd();
+    public static void Write(SqliteConnection con, SqliteTransaction? tx, long idFuente,
+                             List<ApiExampleMatch> plan) {
+        const string edicion = "vfp9";
+        var insRegistro = new Sql(con, tx,
+            "INSERT INTO api_example_records(edition, pos, xname, routine, topic, matched_by, reason, source) VALUES ($1, $2, $3, $4, $5, $6, $7, $8)");
+        var insEjemplo = new Sql(con, tx,
+            "INSERT INTO api_examples(edition, topic, pos, language, title, description, code, matched_by, xname, source) VALUES ($1, $2, $3, $4, $5, $6, $7, $8, $9, $10)");
+        // Per-topic counter: each bound record takes two positions, C then VFP. Example: two
+        // records on one topic give positions 1, 2, 3, 4.
+        var pos = new Dictionary<string, int>();
+        foreach (var m in plan) {
+            // Every record is written, bound or not, so unbound ones keep their reason.
+            insRegistro.Run(edicion, m.Record.Position, m.Record.XName, m.Routine, m.Topic, m.MatchedBy, m.Reason, idFuente);
+            if (m.Topic == null) continue;
+            int p = 0; pos.TryGetValue(m.Topic, out p);
+            var descripcion = m.Record.Paragraph;
+            insEjemplo.Run(edicion, m.Topic, p + 1, LanguageC, TitleC, descripcion, m.Record.CCode, m.MatchedBy, m.Record.XName, idFuente);
+            insEjemplo.Run(edicion, m.Topic, p + 2, LanguageVfp, TitleVfp, descripcion, m.Record.XCode, m.MatchedBy, m.Record.XName, idFuente);
+            pos[m.Topic] = p + 2;
+        }
     }
 }
