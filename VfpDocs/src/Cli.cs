@@ -12,7 +12,7 @@ using Microsoft.Data.Sqlite;
 
 namespace VfpDocs
 {
-    // The command line of vfpdocs (decision 9). Reading: the MCP server, with --db or the
+    // The command line of vfpdocs. Reading: the MCP server, with --db or the
     // VFPDOCS_DB that the launcher sets. Reporting: stats. Each one ends with an exit code:
     // 0 done, 2 bad command line, 4 internal failure, 10 no database, 11 a database of another
     // format, 12 another schema version.

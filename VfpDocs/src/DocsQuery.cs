@@ -803,11 +803,11 @@ namespace VfpDocs {
 
         private List<String> ExactIds(SqliteConnection con, List<String> cadena, String consulta) {
             var r = new List<String>();
-            var tmp = new LookupResult();
-            var por_nombre = FindByName(con, cadena, consulta, null, tmp);
+            var busqueda = new LookupResult();
+            var por_nombre = FindByName(con, cadena, consulta, null, busqueda);
             // Topics count as named only when the match was by name or alias; keyword and title
             // matches stay in the scored ranking.
-            if (tmp.MatchedBy == "name" || tmp.MatchedBy == "alias") r.AddRange(por_nombre.Select(t => t.Id));
+            if (busqueda.MatchedBy == "name" || busqueda.MatchedBy == "alias") r.AddRange(por_nombre.Select(t => t.Id));
             var clave = Ellipsis(Normalize(consulta));
             if (clave.Length > 0) {
                 var filtro = new List<Object>();
@@ -871,8 +871,8 @@ namespace VfpDocs {
             using var con = Open();
             var cadena = Chain(con, edicion);
             var r = new ExamplesResult();
-            var tmp = new LookupResult();
-            var nombrados = FindByName(con, cadena, nombreOConsulta, null, tmp);
+            var busqueda = new LookupResult();
+            var nombrados = FindByName(con, cadena, nombreOConsulta, null, busqueda);
             // More than one named topic returns choices and no examples. The caller must pick by
             // id.
             if (nombrados.Count > 1) {

@@ -14,7 +14,7 @@ namespace VfpDocs
 {
     // The vfpdocs server: the official documentation of Visual FoxPro 9, read from its
     // Microsoft Help 1.x file (help90.chm), over the Model Context Protocol. The database is the
-    // one the ingest builds (docs\01-fundamentos.md, decision 9).
+    // one the ingest builds.
     public static class DocsServer
     {
         public const string Name = "vfpdocs"; // the key of the receiver's .mcp.json
@@ -52,8 +52,7 @@ namespace VfpDocs
         // Registers the database's resources: nothing if it has none (a database built from
         // the mandatory sources only).
         //
-        // The handlers read the database when asked: the same database means the same text
-        // (docs\verificacion.md, check 1).
+        // The handlers read the database when asked: the same database means the same text.
         public static void RegisterResources(McpServer servidor, string db)
         {
             // One query object serves the listing and every later read, so each handler reads the

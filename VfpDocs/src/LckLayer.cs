@@ -131,7 +131,7 @@ namespace VfpDocs
                     // This row reuses the article's id, kind, name and title in this edition, with
                     // no summary and no menu path; layer "annotate" marks it as added onto the
                     // existing article.
-                    ti.Run(ed, baseId, idFuente, prev[0], prev[1], prev[2], (object)null, null, "annotate");
+                    ti.Run(ed, baseId, idFuente, prev[0], prev[1], prev[2], null, null, "annotate");
                     se.Run(ed, baseId, 1, "syntax", "VFP Advanced (x64)", body + "\n\n" + origen);
                     continue;
                 }
