@@ -4,7 +4,7 @@ using Nexum.Mcp.Server;
 
 namespace VfpDocs
 {
-    // The caps of the answers, in one place (docs\03-salidas-y-terminos.md).
+    // The caps of the answers, in one place.
     public static class DocsLimits
     {
         /// <summary>

@@ -74,12 +74,12 @@ namespace VfpDocs {
                     throw e;
                 }
                 var err = new QueryException(NotFound, reason, "Check the spelling, or call search with words from the topic; the suggestions are the closest names.");
-                err.Suggestions.AddRange(Suggest(con, cadena, nombre, 5));
+                err.Suggestions.AddRange(Suggest(con, cadena, nombre, DocsLimits.Suggestions));
                 throw err;
             }
             // Notes are added to at most the first 30 topics; any further choices come back
             // without notes.
-            foreach (var t in topics.Take(30)) AddNotes(con, cadena, t);
+            foreach (var t in topics.Take(DocsLimits.Choices)) AddNotes(con, cadena, t);
             if (topics.Count == 1) r.Topic = topics[0]; else r.Choices.AddRange(topics);
             return r;
         }
@@ -101,7 +101,7 @@ namespace VfpDocs {
                 }
                 else {
                     var err = new QueryException(NotFound, "there is no topic with the id '" + id + "' in the edition '" + cadena[0] + "'", "Get the id from lookup or search, and call get_topic with it.");
-                    err.Suggestions.AddRange(Suggest(con, cadena, id, 5));
+                    err.Suggestions.AddRange(Suggest(con, cadena, id, DocsLimits.Suggestions));
                     throw err;
                 }
             }
@@ -164,7 +164,7 @@ namespace VfpDocs {
             if (exacto == null && hallados.Count == 1) exacto = hallados[0];
             r.Total = hallados.Count;
             if (exacto != null) r.Error = MakeError(con, cadena, exacto.Number, exacto.Message, exacto.Topic.Id);
-            else foreach (var x in hallados.Take(20)) {
+            else foreach (var x in hallados.Take(DocsLimits.ErrorChoices)) {
                 var tema = Resolve(con, cadena, x.Topic.Id);
                 // The topic is resolved only for listed matches and may come back null if its id
                 // does not resolve.
@@ -706,27 +706,27 @@ namespace VfpDocs {
                 filtro[0] = FtsQuery.Build(palabras, criterio);
                 // Within a table BM25 runs low to high, so only a lower score
                 // replaces one already kept, and it says where the topic was found.
-                using var morphLector = new Sql(con, null, "SELECT topic, bm25(topics_fts, " + Num(10) + ", " + Num(6) + ", " + Num(3) + ", 0, 0) FROM topics_fts WHERE topics_fts MATCH $1 AND edition IN (" + enCadena + ")").Reader(filtro.ToArray());
-                while (morphLector.Read()) {
-                    if (Keep(puntos, morphLector.GetString(0), morphLector.GetDouble(1))) donde[morphLector.GetString(0)] = "topic";
+                using var temaLector = new Sql(con, null, "SELECT topic, bm25(topics_fts, " + Num(SearchWeights.Name) + ", " + Num(SearchWeights.Title) + ", " + Num(SearchWeights.Summary) + ", 0, 0) FROM topics_fts WHERE topics_fts MATCH $1 AND edition IN (" + enCadena + ")").Reader(filtro.ToArray());
+                while (temaLector.Read()) {
+                    if (Keep(puntos, temaLector.GetString(0), temaLector.GetDouble(1))) donde[temaLector.GetString(0)] = "topic";
                 }
                 using var termLector = new Sql(con, null, "SELECT topic, bm25(terms_fts, 1, 0, 0) FROM terms_fts WHERE terms_fts MATCH $1 AND edition IN (" + enCadena + ")").Reader(filtro.ToArray());
                 while (termLector.Read()) {
                     // Multiplying the negative bm25 score by 3 makes term hits rank stronger than
                     // an equal topic-text hit.
-                    if (Keep(puntos, termLector.GetString(0), termLector.GetDouble(1) * 3)) donde[termLector.GetString(0)] = "terms";
+                    if (Keep(puntos, termLector.GetString(0), termLector.GetDouble(1) * SearchWeights.Terms)) donde[termLector.GetString(0)] = "terms";
                 }
                 using var noteLector = new Sql(con, null, NotesMatchSql(enCadena, "t.id, bm25(notes_fts, 1, 0, 0)")).Reader(filtro.ToArray());
                 while (noteLector.Read()) {
                     // Notes keep their raw score. The factor 1 only keeps the pattern of the other
                     // tables.
-                    if (Keep(puntos, noteLector.GetString(0), noteLector.GetDouble(1) * 1)) donde[noteLector.GetString(0)] = "notes";
+                    if (Keep(puntos, noteLector.GetString(0), noteLector.GetDouble(1) * SearchWeights.Notes)) donde[noteLector.GetString(0)] = "notes";
                 }
-                using var seccionLector = new Sql(con, null, "SELECT topic, bm25(sections_fts, " + Num(1) + ", " + Num(1) + ", 0, 0, 0) FROM sections_fts WHERE sections_fts MATCH $1 AND edition IN (" + enCadena + ")").Reader(filtro.ToArray());
+                using var seccionLector = new Sql(con, null, "SELECT topic, bm25(sections_fts, " + Num(SearchWeights.Heading) + ", " + Num(SearchWeights.Body) + ", 0, 0, 0) FROM sections_fts WHERE sections_fts MATCH $1 AND edition IN (" + enCadena + ")").Reader(filtro.ToArray());
                 while (seccionLector.Read()) {
                     // The factor 0.5 pulls section scores toward zero, so a section hit ranks
                     // weaker than the same score in a topic's text or terms.
-                    if (Keep(puntos, seccionLector.GetString(0), seccionLector.GetDouble(1) * 0.5)) donde[seccionLector.GetString(0)] = "section";
+                    if (Keep(puntos, seccionLector.GetString(0), seccionLector.GetDouble(1) * SearchWeights.Sections)) donde[seccionLector.GetString(0)] = "section";
                 }
                 // Every topic the AND pass scores carries all the words somewhere, so it joins
                 // todas as well.
@@ -843,7 +843,7 @@ namespace VfpDocs {
             var enCadena = InChain(cadena, 2);
             // snippet() returns up to 16 tokens of column 0 with empty highlight marks and "..."
             // where text is cut.
-            var columnas = NotesMatchSql(enCadena, "snippet(notes_fts, 0, '', '', '...', " + 16 + ")");
+            var columnas = NotesMatchSql(enCadena, "snippet(notes_fts, 0, '', '', '...', " + DocsLimits.SnippetWords + ")");
             // The parameters are the query as $1, the chain as $2 to $(n+1), and the id last. With
             // a chain of two, the id is $4.
             var por = " AND t.id = $" + (cadena.Count + 2) + " ORDER BY bm25(notes_fts) LIMIT 1";
@@ -860,7 +860,7 @@ namespace VfpDocs {
             // so each list must match its own SQL.
             filtro.Add(id);
             filtro.AddRange(cadena);
-            var b = new Sql(con, null, "SELECT snippet(sections_fts, 1, '', '', '...', " + 16 + ") FROM sections_fts WHERE sections_fts MATCH $1 AND topic = $2 AND edition IN (" + InChain(cadena, 3) + ") ORDER BY rank LIMIT 1").Scalar(filtro.ToArray());
+            var b = new Sql(con, null, "SELECT snippet(sections_fts, 1, '', '', '...', " + DocsLimits.SnippetWords + ") FROM sections_fts WHERE sections_fts MATCH $1 AND topic = $2 AND edition IN (" + InChain(cadena, 3) + ") ORDER BY rank LIMIT 1").Scalar(filtro.ToArray());
             return (b == null || b is DBNull) ? null : Regex.Replace(b.ToString() ?? "", @"\s+", " ").Trim();
         }
 
@@ -896,12 +896,12 @@ namespace VfpDocs {
                 filtro[0] = FtsQuery.Build(palabras, criterio);
                 // Only sections of kind example count. The join back to sections provides that
                 // kind, which sections_fts does not carry.
-                using (var rd = new Sql(con, null, "SELECT f.topic FROM sections_fts f JOIN sections s ON s.edition = f.edition AND s.topic = f.topic AND s.pos = f.pos WHERE sections_fts MATCH $1 AND f.edition IN (" + InChain(cadena, 2) + ") AND s.kind = 'example' ORDER BY bm25(sections_fts, " + Num(1) + ", " + Num(1) + ", 0, 0, 0)").Reader(filtro.ToArray())) {
-                    while (rd.Read() && cod.Count < 5) if (!cod.Contains(rd.GetString(0))) cod.Add(rd.GetString(0));
+                using (var rd = new Sql(con, null, "SELECT f.topic FROM sections_fts f JOIN sections s ON s.edition = f.edition AND s.topic = f.topic AND s.pos = f.pos WHERE sections_fts MATCH $1 AND f.edition IN (" + InChain(cadena, 2) + ") AND s.kind = 'example' ORDER BY bm25(sections_fts, " + Num(SearchWeights.Heading) + ", " + Num(SearchWeights.Body) + ", 0, 0, 0)").Reader(filtro.ToArray())) {
+                    while (rd.Read() && cod.Count < DocsLimits.ExampleTopics) if (!cod.Contains(rd.GetString(0))) cod.Add(rd.GetString(0));
                 }
                 // The OR pass runs only when AND found fewer than five topics. It appends to the
                 // AND results instead of replacing them.
-                if (cod.Count >= 5) break;
+                if (cod.Count >= DocsLimits.ExampleTopics) break;
             }
             foreach (var id in cod) {
                 var t = Resolve(con, cadena, id);
@@ -954,7 +954,7 @@ namespace VfpDocs {
                     var ultimo = partes[partes.Length - 1].Trim();
                     // A last paragraph longer than 400 characters gives no caption, rather than a
                     // cut-down one.
-                    if (ultimo.Length > 0 && ultimo.Length <= 400) e.Caption = ultimo;
+                    if (ultimo.Length > 0 && ultimo.Length <= DocsLimits.CaptionChars) e.Caption = ultimo;
                 }
                 r.Add(e);
             }
@@ -990,7 +990,7 @@ namespace VfpDocs {
                     var d = buscada.Length > 0 && v.StartsWith(buscada) ? 0 : Distance(buscada, v);
                     if (d <= cerca) puntuados.Add(Tuple.Create(d, c.Key));
                 }
-                e.Suggestions.AddRange(puntuados.OrderBy(x => x.Item1).ThenBy(x => x.Item2, StringComparer.Ordinal).Take(5).Select(x => x.Item2));
+                e.Suggestions.AddRange(puntuados.OrderBy(x => x.Item1).ThenBy(x => x.Item2, StringComparer.Ordinal).Take(DocsLimits.Suggestions).Select(x => x.Item2));
                 throw e;
             }
             r.ClassName = nombre;

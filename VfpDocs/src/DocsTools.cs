@@ -150,8 +150,8 @@ public class DocsTools {
                 props["edition"] = EditionProperty();
                 var limit = Property("integer", "How many topics to return, from 1 to 25.");
                 limit["minimum"] = 1;
-                limit["maximum"] = 25;
-                limit["default"] = 10;
+                limit["maximum"] = DocsLimits.SearchMax;
+                limit["default"] = DocsLimits.SearchDefault;
                 props["limit"] = limit;
                 req.Add("query");
                 break;
@@ -325,7 +325,7 @@ public class DocsTools {
             if (n < 0 || n > 99999) throw Argument("'number_or_text' is not an error number: " + n);
         } else if (raw is JsonValue w && w.TryGetValue(out string s)) {
             if (string.IsNullOrWhiteSpace(s)) throw Argument("'number_or_text' is empty: pass an error number such as 1925, or words of the error message");
-            if (s.Length > 300) throw Argument("'number_or_text' is longer than " + 300 + " characters");
+            if (s.Length > DocsLimits.ArgumentChars) throw Argument("'number_or_text' is longer than " + DocsLimits.ArgumentChars + " characters");
             // A string that is only a number, with an optional "error", "#" and trailing dot
             // ("Error 1925", "#1925.", " 1925 "), is treated as the number; any other text is a
             // message search. At most 5 digits, matching the 99999 limit for numbers.
@@ -381,13 +381,13 @@ public class DocsTools {
         if (kind != null && !TopicKind.All().Contains(kind))
             throw Argument("'kind' must be one of " + string.Join(", ", TopicKind.All()) + ", not '" + kind + "'");
         var edicion = Text(args, "edition", false);
-        int tope = 10;
+        int tope = DocsLimits.SearchDefault;
         var raw = McpArgs.Node(args, "limit");
         if (raw != null) {
             // Limit must be a JSON integer from 1 to 25, the range the schema declares; without
             // it, 10.
-            if (raw is not JsonValue lj || !lj.TryGetValue(out long n) || n < 1 || n > 25)
-                throw Argument("'limit' must be a whole number from 1 to " + 25 + ", not " + raw.ToJsonString());
+            if (raw is not JsonValue lj || !lj.TryGetValue(out long n) || n < 1 || n > DocsLimits.SearchMax)
+                throw Argument("'limit' must be a whole number from 1 to " + DocsLimits.SearchMax + ", not " + raw.ToJsonString());
             tope = (int)n;
         }
 
@@ -425,12 +425,12 @@ public class DocsTools {
             return ChoicesJson(r.Choices, "Several topics have that name. Call get_examples with the exact name of the one you want, such as its title, "
                 + "or call get_topic with its id and sections=[\"example\"].");
         var topics = new JsonArray();
-        int budget = 12000;
+        int budget = DocsLimits.ExamplesChars;
         int dropped = 0, total = 0;
-        foreach (var kind in r.Sets) {
-            var o = Head(kind.Topic);
-            var array = new JsonArray();
-            foreach (var e in kind.Examples) {
+        foreach (var set in r.Sets) {
+            var o = Head(set.Topic);
+            var examples = new JsonArray();
+            foreach (var e in set.Examples) {
                 total++;
                 // The 12000 budget counts code plus caption. An example that does not fit is
                 // skipped but later smaller ones can still be taken, so the list may have gaps;
@@ -443,10 +443,10 @@ public class DocsTools {
                 item["caption"] = e.Caption;
                 item["code"] = e.Code;
                 if (e.Origin != null) item["source"] = e.Origin;
-                Mark(item, kind.Topic, e.Edition);
-                array.Add(item);
+                Mark(item, set.Topic, e.Edition);
+                examples.Add(item);
             }
-            o["examples"] = array;
+            o["examples"] = examples;
             topics.Add(o);
         }
         var output = new JsonObject();
@@ -497,7 +497,7 @@ public class DocsTools {
         var marcados = new JsonObject();
         // At most 400 members are emitted, but count keeps the full number so the caller can tell
         // the list was cut.
-        foreach (var m in r.Members.Take(400)) {
+        foreach (var m in r.Members.Take(DocsLimits.Members)) {
             // Kind becomes the group name by adding "s"; "property" is special-cased to
             // "properties".
             var group = m.Kind + (m.Kind == "property" ? "" : "s");
@@ -512,8 +512,8 @@ public class DocsTools {
         foreach (var group in new[] { "properties", "events", "methods" })
             if (porGrupo.ContainsKey(group)) o[group] = porGrupo[group];
         if (marcados.Count > 0) o["editions"] = marcados;
-        if (r.Members.Count > 400)
-            o["truncated"] = Truncated($"only the first {400} of {r.Members.Count} members are listed; pass kind to get one group");
+        if (r.Members.Count > DocsLimits.Members)
+            o["truncated"] = Truncated($"only the first {DocsLimits.Members} of {r.Members.Count} members are listed; pass kind to get one group");
         o["hint"] = "Each member maps to the id of its topic: read it with " + ToolGetTopic + ", or lookup the member's name.";
         return o;
     }
@@ -603,7 +603,7 @@ public class DocsTools {
         // The 6000-character budget for syntax, returns and parameters is shared with the notes:
         // notes are never cut, so their length is taken first. If the notes alone pass 6000, room
         // is 0 and every non-null section is cut.
-        var room = Math.Max(0, 6000 - NotesChars(t));
+        var room = Math.Max(0, DocsLimits.LookupChars - NotesChars(t));
         var cut = new List<string>();
         // Pairs of JSON key and section kind; the order fixes who gets the room first, so syntax
         // is cut last and parameters first.
@@ -650,7 +650,7 @@ public class DocsTools {
             intro = intro.Substring(t.Summary.Trim().Length).Trim();
         // An empty intro or one longer than 600 characters returns null, so the caller omits the
         // field.
-        return intro.Length == 0 || intro.Length > 600 ? null : intro;
+        return intro.Length == 0 || intro.Length > DocsLimits.IntroChars ? null : intro;
     }
 
     /// <summary>El tema entero o acotado por secciones: el Markdown va completo hasta 16000 caracteres
@@ -670,11 +670,11 @@ public class DocsTools {
             // even if it would fit, so the markdown keeps the topic's order with no gaps.
             if (cortada != null || dejadas.Count > 0) { dejadas.Add(s); continue; }
             var parte = "\n\n" + t.SectionText(s);
-            if (sb.Length + parte.Length <= 16000) sb.Append(parte);
+            if (sb.Length + parte.Length <= DocsLimits.TopicChars) sb.Append(parte);
             else {
                 // Less than 200 characters left is not worth a partial section: it is left out
                 // whole instead of cut.
-                var queda = 16000 - sb.Length;
+                var queda = DocsLimits.TopicChars - sb.Length;
                 if (queda > 200) { sb.Append(Cut(parte, queda)); cortada = s; }
                 else dejadas.Add(s);
             }
@@ -697,7 +697,7 @@ public class DocsTools {
     public static JsonObject ChoicesJson(List<ServedTopic> temas, string pista) {
         var choices = new JsonArray();
         // At most 30 choices are listed; count keeps the full number.
-        foreach (var t in temas.Take(30)) {
+        foreach (var t in temas.Take(DocsLimits.Choices)) {
             var o = new JsonObject();
             o["id"] = t.Id;
             o["title"] = t.Title;
@@ -710,8 +710,8 @@ public class DocsTools {
         var output = new JsonObject();
         output["choices"] = choices;
         output["count"] = temas.Count;
-        if (temas.Count > 30)
-            output["truncated"] = Truncated($"only the first {30} of {temas.Count} are listed; pass kind to narrow it");
+        if (temas.Count > DocsLimits.Choices)
+            output["truncated"] = Truncated($"only the first {DocsLimits.Choices} of {temas.Count} are listed; pass kind to narrow it");
         output["hint"] = pista;
         return output;
     }
@@ -854,7 +854,7 @@ public class DocsTools {
         // Blank counts as missing: optional gives null, required fails as empty.
         if (string.IsNullOrWhiteSpace(s)) { if (obligatorio) throw Argument("'" + clave + "' is empty"); return null; }
         // The 300-character limit is checked before trimming, so surrounding spaces count.
-        if (s.Length > 300) throw Argument("'" + clave + "' is longer than " + 300 + " characters");
+        if (s.Length > DocsLimits.ArgumentChars) throw Argument("'" + clave + "' is longer than " + DocsLimits.ArgumentChars + " characters");
         return s.Trim();
     }
 

@@ -77,7 +77,7 @@ public static class FtsQuery
         List<string> utiles = palabras.Where(w => !vacias.Contains(w)).ToList();
         // A query of only stop words, e.g. "how to", is kept whole instead of becoming empty; the
         // cap applies after filtering.
-        return (utiles.Count > 0 ? utiles : palabras).Take(12).ToList();
+        return (utiles.Count > 0 ? utiles : palabras).Take(DocsLimits.QueryWords).ToList();
     }
 
     /// <summary>FTS5 string: <c>"word"*</c> terms joined by <c>AND</c>/<c>OR</c>. Tokens
