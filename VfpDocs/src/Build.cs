@@ -46,7 +46,7 @@ public class BuildReport
     public JsonObject ToJson(JsonObject r)
     {
         r["vfpdocs"] = DocsServer.Version();
-        r["schemaVersion"] = 6;
+        r["schemaVersion"] = DocsSchema.Version;
         r["builtAt"] = BuiltAt;
         // Manifest must be set before this is called; only the file name is written, not the full
         // path.
@@ -153,7 +153,7 @@ public static class DocsBuild
             var problems = new List<string> {
                 "the manifest has " + manifest.Problems.Count + " problem" + (manifest.Problems.Count == 1 ? "" : "s") + "; nothing was built" };
             problems.AddRange(manifest.Problems);
-            throw new BuildException(21, "invalid_manifest", problems,
+            throw new BuildException(Cli.BuildInvalid, "invalid_manifest", problems,
                 "Fix the manifest (every problem is listed) and run build again.");
         }
         // The output path is made absolute first, so the directory, the temporary name and the
@@ -211,7 +211,7 @@ public static class DocsBuild
                 // checks, including the profile mismatch.
                 fallos.Insert(0, "verify failed " + fallos.Count + " check" + (fallos.Count == 1 ? "" : "s") +
                                  "; the database was not replaced");
-                var b = new BuildException(20, "verify_failed", fallos,
+                var b = new BuildException(Cli.VerifyFailed, "verify_failed", fallos,
                     "Check the sources of the manifest; the report on stdout names each failed check.");
                 b.Report = report;
                 throw b;

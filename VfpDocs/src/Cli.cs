@@ -119,7 +119,7 @@ namespace VfpDocs
         // The default database: vfpdocs.db in the folder the executable is in.
         public string DefaultDatabase()
         {
-            return Path.Combine(_dir, "vfpdocs.db");
+            return Path.Combine(_dir, DocsSchema.DefaultFileName);
         }
 
         // Main: returns the exit code. Any failure is reported and closes with a code, an

@@ -38,7 +38,7 @@ namespace VfpDocs {
             if (!String.IsNullOrWhiteSpace(argumento)) return System.IO.Path.GetFullPath(argumento);
             var desde = Environment.GetEnvironmentVariable(DatabaseVariable);
             if (!String.IsNullOrWhiteSpace(desde)) return System.IO.Path.GetFullPath(desde);
-            return System.IO.Path.Combine(carpetaExe, "vfpdocs.db");
+            return System.IO.Path.Combine(carpetaExe, DocsSchema.DefaultFileName);
         }
 
         // A name, trimmed, single-spaced and upper-cased

@@ -27,7 +27,7 @@ public static class Functions
         // Start returns 0 through the cancellation catch.
         Console.CancelKeyPress += (emisor, ev) => Cancelar(cts, ev);
 
-        int result = 0;
+        int result = Cli.Ok;
         try
         {
             StdioTransport transport = new StdioTransport(server, logger);
@@ -38,7 +38,7 @@ public static class Functions
         {
             Console.Error.WriteLine("[VFPDOCS] the server stopped: " + ex.Message);
             // Exit code 4 tells a caller the server failed, as opposed to a normal stop.
-            result = 4;
+            result = Cli.Internal;
         }
 
         return result;

@@ -124,7 +124,7 @@ public class VerifyReport
             // output.
             if (ed.Profile == null)
             {
-                o["note"] = JsonValue.Create("no expected figures for this source: structure checks only");
+                o["note"] = JsonValue.Create(DocsVerify.NoProfile);
             }
             editions.Add(o);
         }
@@ -229,7 +229,7 @@ public class VerifyReport
         var texto = string.Format("edition {0} ({1} topics)", edicion, topics);
         if (e.Profile == null)
         {
-            return texto + " -- no expected figures for this source: structure checks only";
+            return texto + " -- " + DocsVerify.NoProfile;
         }
         // Any ProfileBy other than "expect" is shown as recognized by sha256.
         var por = e.ProfileBy == "expect" ? "forced with --expect" : "recognized by the sha256 of the source";
