@@ -271,9 +271,9 @@ public class NotesSourceReader : ISourceReader
 
         if (problemas.Count > 0)
         {
-            // 10 matches the vocabulary's MaxProblems; the two limits are kept in step by hand.
-            var detalle = string.Join("; ", problemas.Take(10));
-            var mas = problemas.Count > 10 ? $" (and {problemas.Count - 10} more)" : "";
+            // The same limit as the vocabulary's: only the first MaxProblems are quoted.
+            var detalle = string.Join("; ", problemas.Take(TermsSourceReader.MaxProblems));
+            var mas = problemas.Count > TermsSourceReader.MaxProblems ? $" (and {problemas.Count - TermsSourceReader.MaxProblems} more)" : "";
             throw new IngestException(Invalid, $"'{ruta}' has {problemas.Count} problems: {detalle}{mas}",
                 "Fix the notes named and run the ingestion again; nothing was written.");
         }

@@ -215,8 +215,8 @@ public class HistorySourceReader : ISourceReader
         // been written yet, so the store stays as it was.
         if (problemas.Count > 0)
         {
-            string muestra = string.Join("; ", problemas.Take(10));
-            string mas = problemas.Count > 10 ? " (and " + (problemas.Count - 10) + " more)" : "";
+            string muestra = string.Join("; ", problemas.Take(TermsSourceReader.MaxProblems));
+            string mas = problemas.Count > TermsSourceReader.MaxProblems ? " (and " + (problemas.Count - TermsSourceReader.MaxProblems) + " more)" : "";
             throw new IngestException(Invalid,
                 "'" + ruta + "' has " + problemas.Count + " problems: " + muestra + mas,
                 "Pass the history.txt of a VFP Advanced installation as it was installed; nothing was written.");
