@@ -120,11 +120,11 @@ public static class ApiExamplesLayer {
             var calls = Calls(r.CCode);
             var porNombre = ByXNameRoutine(r.XName, rutinas);
             // No routine in the first line sends the record to the X_NAME binding.
-            bool abrePorb = m.Routine == null;
+            bool sinRutina = m.Routine == null;
             // The X_NAME wins over a named routine only when the C calls the X_NAME's routine and
             // does not call the named one.
-            bool abraPorb = !abrePorb && porNombre != null && calls.Contains(porNombre) && !calls.Contains(m.Routine!);
-            if (!abrePorb && !abraPorb) {
+            bool ganaXName = !sinRutina && porNombre != null && calls.Contains(porNombre) && !calls.Contains(m.Routine!);
+            if (!sinRutina && !ganaXName) {
                 m.Topic = Find(con, cadena, m.Routine, out string? motivo);
                 if (m.Topic != null) m.MatchedBy = ByDescription; else m.Reason = motivo;
             } else if (porNombre != null && calls.Contains(porNombre)) {

@@ -248,15 +248,15 @@ namespace VfpDocs {
             var frase = f[3] + " of " + Product(f[1]) + " (Samples\\API), the C header of its API Library Construction Kit, " + bytes + " bytes.";
             // vfp9's copy of the same file, if there is one: the routines this
             // edition's copy declares that vfp9's does not.
-            var base_ = filas.FirstOrDefault(x => x[3] == f[3] && x[1] == DefaultEdition);
-            if (base_ != null) {
+            var copiaVfp9 = filas.FirstOrDefault(x => x[3] == f[3] && x[1] == DefaultEdition);
+            if (copiaVfp9 != null) {
                 // f[6] is sha256, so equal hashes are reported as the same file without reading
                 // either content.
-                if (base_[6] == f[6]) return frase + " The same file as the one of vfp9, byte for byte.";
-                var adiciones = Routines(contenidos[base_[0]]);
+                if (copiaVfp9[6] == f[6]) return frase + " The same file as the one of vfp9, byte for byte.";
+                var rutinasVfp9 = Routines(contenidos[copiaVfp9[0]]);
                 // Only routine names missing from vfp9's copy are listed; routines that vfp9
                 // declares but this copy drops are not mentioned.
-                var propias = Routines(contenidos[f[0]]).Where(x => !adiciones.Contains(x)).ToList();
+                var propias = Routines(contenidos[f[0]]).Where(x => !rutinasVfp9.Contains(x)).ToList();
                 if (propias.Count > 0) frase += " It declares " + propias.Count + " routines that the one of vfp9 does not: " + String.Join(", ", propias) + ".";
             }
             return frase;

@@ -571,17 +571,17 @@ public class DocsTools {
         // y los que quedaron sin tema con el porqué. Omitida si no hay ninguno.
         var cruce = _query.ApiExampleRecords();
         if (cruce.Count > 0) {
-            var granos = new JsonObject();
-            granos["records"] = cruce.Count;
+            var ejemplosApi = new JsonObject();
+            ejemplosApi["records"] = cruce.Count;
             // Records are sorted by how they were matched: description or xname. Records with no
             // topic are listed with their reason.
-            granos["byDescription"] = cruce.Count(x => x[2] == "description");
-            granos["byXname"] = cruce.Count(x => x[2] == "xname");
+            ejemplosApi["byDescription"] = cruce.Count(x => x[2] == "description");
+            ejemplosApi["byXname"] = cruce.Count(x => x[2] == "xname");
             var sinLibro = new JsonArray();
             foreach (var x in cruce.Where(x => x[1] == null))
                 sinLibro.Add(new JsonObject { ["xname"] = x[0], ["reason"] = x[3] });
-            granos["unmatched"] = sinLibro;
-            o["apiExamples"] = granos;
+            ejemplosApi["unmatched"] = sinLibro;
+            o["apiExamples"] = ejemplosApi;
         }
         return Good(tool, o);
     }

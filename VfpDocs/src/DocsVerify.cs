@@ -402,10 +402,10 @@ public static class DocsVerify
         if (filas == 0 && topics == 0) return; // nothing of its own to check
 
         // A Fix is served once: either in vfpa or in one of its lines, never in both.
-        var the_other = ed == "vfpa" ? "'vfpa-x86', 'vfpa-x64'" : "'vfpa'";
+        var otras = ed == "vfpa" ? "'vfpa-x86', 'vfpa-x64'" : "'vfpa'";
         Rows(con, r, ed, "history_fix_once", $"Fixes that are also in {(ed == "vfpa" ? "one of its lines" : "vfpa")}",
             $"SELECT t.id FROM topics t WHERE t.edition = $1 AND t.kind = {FixKind} " +
-            $"AND EXISTS (SELECT 1 FROM topics o WHERE o.id = t.id AND o.kind = {FixKind} AND o.edition IN ({the_other})) ORDER BY t.id");
+            $"AND EXISTS (SELECT 1 FROM topics o WHERE o.id = t.id AND o.kind = {FixKind} AND o.edition IN ({otras})) ORDER BY t.id");
 
         // Every Fix has its row in fixes, with the number its id carries.
         Rows(con, r, ed, "history_fix_row", "Fixes without their row in fixes, or with another number there",
@@ -447,18 +447,18 @@ public static class DocsVerify
         // A line's own Fixes are in its history.txt with its title and date,
         // and carry no date of the other line; every Fix its history.txt reads
         // is served in the line or in vfpa.
-        var datum   = (ed == "vfpa-x86") ? "date_x86" : "date_x64";
+        var fecha   = (ed == "vfpa-x86") ? "date_x86" : "date_x64";
         // A line must not carry the other line's date. For vfpa-x86 that means date_x64 must be
         // NULL.
-        var outraDatum = (ed == "vfpa-x86") ? "date_x64" : "date_x86";
+        var otraFecha = (ed == "vfpa-x86") ? "date_x64" : "date_x86";
 
         Rows(con, r, ed, "history_lines",
             "Fixes of the line that its history.txt does not have with this title and date, " +
             "or with a date of the other line",
             $"SELECT t.id FROM topics t JOIN fixes f ON f.edition = t.edition AND f.id = t.id " +
-            $"WHERE t.edition = $1 AND t.kind = {FixKind} AND (f.{outraDatum} IS NOT NULL " +
+            $"WHERE t.edition = $1 AND t.kind = {FixKind} AND (f.{otraFecha} IS NOT NULL " +
             $"OR NOT EXISTS (SELECT 1 FROM history h WHERE h.edition = $1 AND 'fix' || h.number = t.id " +
-            $"AND h.title = t.title AND h.date = f.{datum})) ORDER BY t.id");
+            $"AND h.title = t.title AND h.date = f.{fecha})) ORDER BY t.id");
 
         Rows(con, r, ed, "history_read",
             "Fixes read from the history.txt of the line that are served neither in the line nor in vfpa",

@@ -225,10 +225,10 @@ public class IngestReport
             api["byDescription"] = ApiByDescription;
             api["byXname"] = ApiByXName;
             api["examples"] = ApiExamplesWritten;
-            var um = new JsonArray();
+            var sinTema = new JsonArray();
             foreach (var u in ApiUnmatched)
-                um.Add(new JsonObject { ["xname"] = u[0], ["reason"] = u[1] });
-            api["unmatched"] = um;
+                sinTema.Add(new JsonObject { ["xname"] = u[0], ["reason"] = u[1] });
+            api["unmatched"] = sinTema;
             r["apiExamples"] = api;
             return Tail(r);
         }
@@ -332,10 +332,10 @@ public class IngestReport
 
         var err = new JsonObject();
         err["withNumber"] = Errors;
-        var noNo = new JsonArray();
+        var sinNumero = new JsonArray();
         foreach (var e in ErrorsWithoutNumber)
-            noNo.Add(Topic(e));
-        err["withoutNumber"] = noNo;
+            sinNumero.Add(Topic(e));
+        err["withoutNumber"] = sinNumero;
         var dup = new JsonArray();
         foreach (var n in DuplicateErrorNumbers)
             dup.Add(JsonValue.Create(n));

@@ -111,7 +111,7 @@ namespace VfpDocs
             Sql se = new Sql(con, tx, "INSERT INTO sections(edition, topic, pos, kind, heading, body) VALUES ($1, $2, $3, $4, $5, $6)");
             Sql ln = new Sql(con, tx, "INSERT OR IGNORE INTO links(edition, from_topic, to_topic, label) VALUES ($1, $2, $3, $4)");
 
-            string caberecera = "The prototype is in pro_ext.h of VFP Advanced (64-bit): the MCP resource "
+            string cabecera = "The prototype is in pro_ext.h of VFP Advanced (64-bit): the MCP resource "
                 + HeaderSourceReader.Uri("pro_ext.h", ed) + ".";
             string origen = Origin(f.Date);
 
@@ -148,7 +148,7 @@ namespace VfpDocs
                 List<string> lineas = vec.Select(x => "- " + x[1] + " (" + x[0] + ")").ToList();
                 // The header line is always added, so the See Also section of a routine is never
                 // empty.
-                lineas.Add("- " + caberecera);
+                lineas.Add("- " + cabecera);
                 se.Run(ed, nuevo, 3, "see_also", "See Also", string.Join("\n", lineas));
                 // INSERT OR IGNORE drops a link that is already stored instead of failing the
                 // transaction.

@@ -28,7 +28,7 @@ namespace VfpDocs
         /// </summary>
         static public List<SitemapEntry> Read(string texto)
         {
-            var entrys = new List<SitemapEntry>();
+            var entries = new List<SitemapEntry>();
             var doc = new HtmlDocument();
             doc.LoadHtml(texto == null ? "" : texto);
             foreach (HtmlNode obj in doc.DocumentNode.Descendants("object")) {
@@ -64,9 +64,9 @@ namespace VfpDocs
                 // Target is derived here from the first Local only, so it is null whenever the
                 // entry has no usable .htm link.
                 entry.Target = TargetOf(entry.Href);
-                entrys.Add(entry);
+                entries.Add(entry);
             }
-            return entrys;
+            return entries;
         }
 
         // The depth of an entry is the number of <UL> elements above it.

@@ -65,11 +65,11 @@ public class TopicReader
         Walk(main);
 
         // Lo que sigue a mainBody, hasta el pie, también es del topic.
-        for (var usted = main.NextSibling; usted != null; usted = usted.NextSibling)
+        for (var nodo = main.NextSibling; nodo != null; nodo = nodo.NextSibling)
         {
-            if (usted.NodeType == HtmlNodeType.Element && usted.Id == "footer")
+            if (nodo.NodeType == HtmlNodeType.Element && nodo.Id == "footer")
                 break;
-            Visit(usted);
+            Visit(nodo);
         }
         // This last Close writes out whatever section is still open at the end.
         Close();

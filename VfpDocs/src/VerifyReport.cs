@@ -100,11 +100,11 @@ public class VerifyReport
         // "ok" and "passed" always hold the same value.
         r["passed"] = JsonValue.Create(Passed);
 
-        var basee = new JsonObject();
-        basee["path"] = JsonValue.Create(DatabasePath);
-        basee["bytes"] = JsonValue.Create(DatabaseBytes);
-        basee["freePages"] = JsonValue.Create(FreePages);
-        r["database"] = basee;
+        var baseDatos = new JsonObject();
+        baseDatos["path"] = JsonValue.Create(DatabasePath);
+        baseDatos["bytes"] = JsonValue.Create(DatabaseBytes);
+        baseDatos["freePages"] = JsonValue.Create(FreePages);
+        r["database"] = baseDatos;
 
         var editions = new JsonArray();
         foreach (var ed in Editions)
