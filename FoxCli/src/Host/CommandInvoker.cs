@@ -155,13 +155,9 @@ namespace FoxCli.Host
                 }
             }
 
-            object oResult = oType.InvokeMember(loCommand.Method, BindingFlags.InvokeMethod, null,
-                                                oVfp, oArgs.SignatureValues(loCommand));
-            if (oResult is bool) {
-                // A logical result maps to exit code 0 for true and 1 for false.
-                return ((bool)oResult) ? (byte)0 : (byte)1;
-            }
-            return oResult;
+            // A logical result is mapped to its exit code by ToExitCode, as Run's is.
+            return oType.InvokeMember(loCommand.Method, BindingFlags.InvokeMethod, null,
+                                      oVfp, oArgs.SignatureValues(loCommand));
         }
 
         private static void TrySetProperty(Type oType, object oVfp, string cName, object oValue)
@@ -180,7 +176,7 @@ namespace FoxCli.Host
             int nCode = oCon.GetExitCode();
             if (oResult != null) {
                 // Any convertible result wins, e.g. a returned 3 overrides an exit code set
-                // earlier; a logical one from Run maps as in Dispatch, .T. to 0 and .F. to 1.
+                // earlier; a logical one, from Run or a signed method, maps .T. to 0 and .F. to 1.
                 try { nCode = oResult is bool ? ((bool)oResult ? 0 : 1) : Convert.ToInt32(oResult); } catch { }
             }
             // Un comando interrumpido con Ctrl+C no debe volver como éxito aunque devuelva 0.
